@@ -781,8 +781,8 @@ namespace PdfSafeClientGui
                 param.y0 = int.Parse(View.tbY0.Text);
                 param.x1 = int.Parse(View.tbX1.Text);
                 param.y1 = int.Parse(View.tbY1.Text);
-                // visible is true when the cbVisible box is unchecked.
-                param.visible = !View.cbVisible.IsChecked.Value;
+                // visible is true when the cbVisible box is checked.
+                param.visible = View.cbVisible.IsChecked.Value;
                 // Each range check writes its own message and then throws LogicException. The
                 // catch then keeps that message instead of replacing it with the generic one.
                 if (param.pageNum < 1)
