@@ -29,6 +29,7 @@ namespace DeCompression
                     {
                         continue;
                     }
+                    Directory.CreateDirectory(Path.GetDirectoryName(dir + ent.Name));
                     FileStream streamWriter = File.Create(dir + ent.Name);
                     int size = 2048;
                     byte[] data = new byte[2048];
