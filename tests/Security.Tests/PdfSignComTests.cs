@@ -173,23 +173,24 @@ namespace Security.Tests
         [InlineData("user")]
         public void EncryptedSourceMayNotBeEdited(string userPswd)
         {
-            string enc = Path.Combine(fx.Dir, "edit" + userPswd + ".encrypted.pdf");
+            string name = "edit" + (userPswd ?? "cert");
+            string enc = Path.Combine(fx.Dir, name + ".encrypted.pdf");
             if (userPswd == null)
             {
-                Assert.True(pdfSignCom.EncryptPdf(Src("edit.pdf"), enc, fx.CerPath, 3));
+                Assert.True(pdfSignCom.EncryptPdf(Src(name + ".pdf"), enc, fx.CerPath, 3), pdfSignCom.GetStateMsg());
             }
             else
             {
                 // 口令加密：只有所有者口令才允许编辑
-                PdfStamper stamper = new PdfStamper(new PdfReader(Src("edit" + userPswd + ".pdf")), new FileStream(enc, FileMode.Create));
+                PdfStamper stamper = new PdfStamper(new PdfReader(Src(name + ".pdf")), new FileStream(enc, FileMode.Create));
                 stamper.SetEncryption(System.Text.Encoding.ASCII.GetBytes(userPswd), System.Text.Encoding.ASCII.GetBytes("owner"),
                     PdfWriter.AllowPrinting, PdfWriter.ENCRYPTION_AES_128);
                 stamper.Close();
             }
 
-            Assert.False(Sign(enc, Path.Combine(fx.Dir, "edit.signed.pdf"), false, ""));
+            Assert.False(Sign(enc, Path.Combine(fx.Dir, name + ".signed.pdf"), false, ""));
             Assert.Equal(State.STR_ERR_ENCRYPTED_EDITCOPY, pdfSignCom.GetStateMsg());
-            Assert.False(pdfSignCom.EncryptPdf(enc, Path.Combine(fx.Dir, "edit.enc.pdf"), fx.CerPath, 2));
+            Assert.False(pdfSignCom.EncryptPdf(enc, Path.Combine(fx.Dir, name + ".enc.pdf"), fx.CerPath, 2));
             Assert.Equal(State.STR_ERR_ENCRYPTED_EDITCOPY, pdfSignCom.GetStateMsg());
         }
 
