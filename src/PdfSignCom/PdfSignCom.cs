@@ -65,6 +65,9 @@ namespace NSPdfSignCom
                 if (visible)
                 {
                     sap.SetVisibleSignature(new Rectangle(llx, lly, urx, ury), pageNum, null);
+                    // 只显示图片与说明；说明用宋体（不嵌入），以显示中文
+                    sap.Acro6Layers = true;
+                    sap.Layer2Font = new Font(BaseFont.CreateFont("STSong-Light", "UniGB-UCS2-H", BaseFont.NOT_EMBEDDED));
                     if (!string.IsNullOrEmpty(picPath))
                     {
                         sap.SignatureGraphic = Image.GetInstance(File.ReadAllBytes(picPath));

@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
+using System.Text;
 using iTextSharp.text.pdf;
 using NSPdfSignCom;
 using Org.BouncyCastle.Asn1;
@@ -97,7 +98,37 @@ namespace Security.Tests
             float[] pos = af.GetFieldPositions(name);
             Assert.Equal(new float[] { 1, llx, lly, urx, ury }, pos);
             Assert.True(af.VerifySignature(name).Verify());
+            if (visible)
+            {
+                // 外观只有图片与说明：说明用宋体写出中文原因，不印 "Signature Not Verified"
+                PdfDictionary widget = af.GetFieldItem(name).GetWidget(0);
+                string ap = Appearance(widget.GetAsDict(PdfName.Ap).Get(PdfName.N));
+                Assert.Contains(Latin1.GetString(Encoding.BigEndianUnicode.GetBytes("审批通过")), ap);
+                Assert.Contains("/STSong-Light", ap);
+                Assert.DoesNotContain("Signature Not Verified", ap);
+            }
             reader.Close();
+        }
+
+        private static readonly Encoding Latin1 = Encoding.GetEncoding(28591);
+
+        // 外观各层的内容流与其中的名字（如字体名），按 Latin-1 连成一串
+        private static string Appearance(PdfObject obj)
+        {
+            obj = PdfReader.GetPdfObject(obj);
+            string text = obj.IsName() ? obj.ToString() : "";
+            if (obj is PrStream)
+            {
+                text += Latin1.GetString(PdfReader.GetStreamBytes((PrStream)obj));
+            }
+            if (obj is PdfDictionary)
+            {
+                foreach (PdfName key in ((PdfDictionary)obj).Keys)
+                {
+                    text += Appearance(((PdfDictionary)obj).Get(key));
+                }
+            }
+            return text;
         }
 
         [Theory]
