@@ -12,26 +12,16 @@ using Xunit;
 
 namespace Security.Tests
 {
-    public class PdfSignComFixture : IDisposable
+    // 替身服务器之外，再备好签名与加密用的证书
+    public class PdfSignComFixture : VendorServerFixture
     {
         public const string Pswd = "123456";
-        public readonly string Dir = TestFiles.NewDir();
         public readonly string PfxPath;
         public readonly string CerPath;
-        public readonly VendorServer.Server Server;
-        public readonly string TsaUrl;
 
         public PdfSignComFixture()
         {
             TestFiles.MakeCert(Dir, "Signer", Pswd, out PfxPath, out CerPath);
-            TsaUrl = "http://127.0.0.1:" + TestFiles.FreePort() + "/";
-            Server = new VendorServer.Server(TsaUrl, Dir);
-            Server.Start();
-        }
-
-        public void Dispose()
-        {
-            Server.Stop();
         }
     }
 
@@ -44,7 +34,7 @@ namespace Security.Tests
         public PdfSignComTests(PdfSignComFixture fx)
         {
             this.fx = fx;
-            PdfSignCom.TsaUrl = fx.TsaUrl;
+            PdfSignCom.TsaUrl = fx.Url;
         }
 
         private string Src(string name)
@@ -142,12 +132,12 @@ namespace Security.Tests
 
             Assert.True(pdfSignCom.EncryptPdf(src, enc, fx.CerPath, encryMode), pdfSignCom.GetStateMsg());
             Assert.ThrowsAny<Exception>(() => new PdfReader(enc));
-            Assert.Contains("/CFM/" + cfm, System.Text.Encoding.ASCII.GetString(File.ReadAllBytes(enc)));
+            Assert.Contains("/CFM/" + cfm, Encoding.ASCII.GetString(File.ReadAllBytes(enc)));
 
             Assert.True(pdfSignCom.DecryptPdf(enc, dec, fx.PfxPath, PdfSignComFixture.Pswd), pdfSignCom.GetStateMsg());
             PdfReader reader = new PdfReader(dec);
             Assert.False(reader.IsEncrypted());
-            Assert.Contains("Hello PDF", System.Text.Encoding.ASCII.GetString(reader.GetPageContent(1)));
+            Assert.Contains("Hello PDF", Encoding.ASCII.GetString(reader.GetPageContent(1)));
             reader.Close();
         }
 
@@ -214,7 +204,7 @@ namespace Security.Tests
             {
                 // 口令加密：只有所有者口令才允许编辑
                 PdfStamper stamper = new PdfStamper(new PdfReader(Src(name + ".pdf")), new FileStream(enc, FileMode.Create));
-                stamper.SetEncryption(System.Text.Encoding.ASCII.GetBytes(userPswd), System.Text.Encoding.ASCII.GetBytes("owner"),
+                stamper.SetEncryption(Encoding.ASCII.GetBytes(userPswd), Encoding.ASCII.GetBytes("owner"),
                     PdfWriter.AllowPrinting, PdfWriter.ENCRYPTION_AES_128);
                 stamper.Close();
             }
