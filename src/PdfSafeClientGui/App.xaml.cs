@@ -1,4 +1,5 @@
 using System.Configuration;
+using System.IO;
 using System.Windows;
 
 namespace PdfSafeClientGui
@@ -18,7 +19,7 @@ namespace PdfSafeClientGui
             {
                 CommonDef.FeedbackUrl = serverUrl + "ReceiveFeedbackServer";
                 CommonDef.UpdateUrlDir = CommonDef.UpdateHttpUrlDir = serverUrl + "files/";
-                CommonDef.UpdateConfigFileUrl = CommonDef.UpdateConfigFileHttpUrl = CommonDef.UpdateUrlDir + "PDF签名加密工具.update.xml.txt";
+                CommonDef.UpdateConfigFileUrl = CommonDef.UpdateConfigFileHttpUrl = CommonDef.UpdateUrlDir + Path.GetFileName(CommonDef.UpdateConfigFileUrl);
                 NSPdfSignCom.PdfSignCom.TsaUrl = serverUrl + "tsa";
             }
             base.OnStartup(e);

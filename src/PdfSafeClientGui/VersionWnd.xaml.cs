@@ -18,6 +18,8 @@ namespace PdfSafeClientGui
         /// </summary>
         public bool IsUpdateFinish = false;
 
+        // 安装程序下载到程序目录，主窗口下次启动时删除它
+        private readonly string installPath = FileOpt.GetProcessDir() + CommonDef.RawInstallFilename;
         private string curVer;
         private string newVer = "";
         private string desp = "";
@@ -86,10 +88,8 @@ namespace PdfSafeClientGui
             threadDownload.Start();
         }
 
-        // 下载安装程序到程序目录，主窗口下次启动时删除它
         private void DownloadThread(object obj)
         {
-            string installPath = FileOpt.GetProcessDir() + CommonDef.RawInstallFilename;
             isDownloadOk = HttpCommunication.Download(CommonDef.UpdateUrlDir + CommonDef.RawInstallFilename, installPath)
                 || HttpCommunication.Download(CommonDef.UpdateHttpUrlDir + CommonDef.RawInstallFilename, installPath);
             this.Dispatcher.Invoke(DispatcherPriority.Normal, new DelegateUpdateUI(DownloadFinish));
@@ -105,7 +105,7 @@ namespace PdfSafeClientGui
             }
             try
             {
-                Process.Start(FileOpt.GetProcessDir() + CommonDef.RawInstallFilename);
+                Process.Start(installPath);
                 IsUpdateFinish = true;
                 Close();
             }
