@@ -150,7 +150,7 @@ namespace PdfSafeClientGui
         public String GetSignPfx()
         {
 
-            String pfxPath = "";
+            String pfxPath = Properties.Settings.Default.SignPfxPath;
             return pfxPath;
         }
 
@@ -162,7 +162,7 @@ namespace PdfSafeClientGui
 
         public String GetSignPic()
         {
-            String picPath = "";
+            String picPath = Properties.Settings.Default.SignPicPath;
             return picPath;
         }
 
