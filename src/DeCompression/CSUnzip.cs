@@ -14,41 +14,42 @@ namespace DeCompression
         /// <param name="dir">文件目录</param>
         public static void UnZip(String zip, String dir)
         {
-            //zip文件
-            FileStream zipFile = File.OpenRead(zip);
-            ZipInputStream Zstream = new ZipInputStream(zipFile);
-            ZipEntry ent = null;
-            while ((ent = Zstream.GetNextEntry()) != null)
+            //zip文件，出错时也关闭
+            using (ZipInputStream Zstream = new ZipInputStream(File.OpenRead(zip)))
             {
-                String directory = Path.GetDirectoryName(dir);
-                String fileName = Path.GetFileName(ent.Name);
-                Directory.CreateDirectory(directory);
-                if (fileName != String.Empty)
+                ZipEntry ent = null;
+                while ((ent = Zstream.GetNextEntry()) != null)
                 {
-                    if (!IsUnderDir(dir, dir + ent.Name))
+                    String directory = Path.GetDirectoryName(dir);
+                    String fileName = Path.GetFileName(ent.Name);
+                    Directory.CreateDirectory(directory);
+                    if (fileName != String.Empty)
                     {
-                        continue;
-                    }
-                    Directory.CreateDirectory(Path.GetDirectoryName(dir + ent.Name));
-                    FileStream streamWriter = File.Create(dir + ent.Name);
-                    int size = 2048;
-                    byte[] data = new byte[2048];
-                    while (true)
-                    {
-                        size = Zstream.Read(data, 0, data.Length);
-                        if (size > 0)
+                        if (!IsUnderDir(dir, dir + ent.Name))
                         {
-                            streamWriter.Write(data, 0, size);
+                            continue;
                         }
-                        else
+                        Directory.CreateDirectory(Path.GetDirectoryName(dir + ent.Name));
+                        using (FileStream streamWriter = File.Create(dir + ent.Name))
                         {
-                            break;
+                            int size = 2048;
+                            byte[] data = new byte[2048];
+                            while (true)
+                            {
+                                size = Zstream.Read(data, 0, data.Length);
+                                if (size > 0)
+                                {
+                                    streamWriter.Write(data, 0, size);
+                                }
+                                else
+                                {
+                                    break;
+                                }
+                            }
                         }
                     }
-                    streamWriter.Close();
                 }
             }
-            Zstream.Close();
         }
 
         private static bool IsUnderDir(String dir, String path)
