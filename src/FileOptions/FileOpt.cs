@@ -50,7 +50,8 @@ namespace FileOptions
                {
                    if (Directory.Exists(Element))
                    {
-                       CopyDir(Element, dstPath + Path.GetFileName(Element));
+                       if (!CopyDir(Element, dstPath + Path.GetFileName(Element)))
+                           return false;
                    }
                    else
                    {
