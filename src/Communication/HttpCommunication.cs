@@ -30,14 +30,11 @@ namespace Communication
                 GC.Collect();
 
                 rep = req.GetResponse() as HttpWebResponse;
-                // 读取响应流
-                Stream stream = rep.GetResponseStream();
-                StreamReader sr = new StreamReader(stream);
-                recvText = sr.ReadToEnd();
-
-                if (rep != null)
+                // 读取响应流，出错时也关闭
+                using (rep)
+                using (StreamReader sr = new StreamReader(rep.GetResponseStream()))
                 {
-                     rep.Close();
+                    recvText = sr.ReadToEnd();
                 }
             }
             catch (Exception)
@@ -54,20 +51,20 @@ namespace Communication
             {
                 HttpWebRequest req = WebRequest.Create(url) as HttpWebRequest;
                 req.Proxy = null;
-                HttpWebResponse rep = req.GetResponse() as HttpWebResponse;
-                Stream stream = rep.GetResponseStream();
-
-                Stream writeStream = new FileStream(filePath, FileMode.Create);
-                byte[] buffer = new byte[1024];
-
-                int readCount = stream.Read(buffer, 0, buffer.Length);
-                while (readCount > 0)
+                // 出错时也关闭响应与文件
+                using (HttpWebResponse rep = req.GetResponse() as HttpWebResponse)
+                using (Stream stream = rep.GetResponseStream())
+                using (Stream writeStream = new FileStream(filePath, FileMode.Create))
                 {
-                    writeStream.Write(buffer, 0, readCount);
-                    readCount = stream.Read(buffer, 0, buffer.Length);
+                    byte[] buffer = new byte[1024];
+
+                    int readCount = stream.Read(buffer, 0, buffer.Length);
+                    while (readCount > 0)
+                    {
+                        writeStream.Write(buffer, 0, readCount);
+                        readCount = stream.Read(buffer, 0, buffer.Length);
+                    }
                 }
-                writeStream.Close();
-                stream.Close();
                 ret = true;
             }
             catch (Exception)
