@@ -85,12 +85,19 @@ namespace Communication
             }
 
             var reader = new JsonTextReader( new StringReader(recv) );
-            while (reader.Read())
+            try
             {
-                if (reader.Value != null && string.Equals(reader.Value.ToString(), respType))
+                while (reader.Read())
                 {
-                    return true;
+                    if (reader.Value != null && string.Equals(reader.Value.ToString(), respType))
+                    {
+                        return true;
+                    }
                 }
+            }
+            catch (JsonReaderException)
+            {
+                // 答复不是 JSON（如出错页面）时视为失败
             }
             return false;
         }

@@ -223,16 +223,22 @@ namespace PdfSafeClientGui
 
             JsonReader jReader = new JsonTextReader(new StringReader(recv));
             // A token whose value is "msgResp" counts as success wherever it appears, as a
-            // property name or as a value.
-            while (jReader.Read())
+            // property name or as a value. A reply that is not JSON counts as failure.
+            try
             {
-                if (jReader.Value != null)
+                while (jReader.Read())
                 {
-                    if (true == string.Equals(jReader.Value.ToString(), "msgResp"))
+                    if (jReader.Value != null)
                     {
-                        return true;
+                        if (true == string.Equals(jReader.Value.ToString(), "msgResp"))
+                        {
+                            return true;
+                        }
                     }
                 }
+            }
+            catch (JsonReaderException)
+            {
             }
             return false;
         }

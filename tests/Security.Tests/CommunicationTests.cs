@@ -1,6 +1,8 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Net;
+using System.Threading;
 using System.Xml;
 using Communication;
 using FileOptions;
@@ -68,6 +70,28 @@ namespace Security.Tests
         {
             Assert.True(UserStatCommunication.SendUserAction(feedbackUrl, "PdfSafeClientGui", "signFile", 3));
             Assert.False(UserStatCommunication.SendUserAction(closedUrl, "PdfSafeClientGui", "signFile", 3));
+            // 服务器答复出错页面而不是 JSON
+            Assert.False(UserStatCommunication.SendUserAction(HtmlServer(), "PdfSafeClientGui", "signFile", 3));
+        }
+
+        // 对每个请求都答复一页 HTML 的本机服务器
+        private static string HtmlServer()
+        {
+            string url = "http://127.0.0.1:" + TestFiles.FreePort() + "/";
+            HttpListener listener = new HttpListener();
+            listener.Prefixes.Add(url);
+            listener.Start();
+            new Thread(() =>
+            {
+                while (true)
+                {
+                    HttpListenerContext ctx = listener.GetContext();
+                    byte[] page = System.Text.Encoding.UTF8.GetBytes("<html><body>500 服务器错误</body></html>");
+                    ctx.Response.OutputStream.Write(page, 0, page.Length);
+                    ctx.Response.Close();
+                }
+            }) { IsBackground = true }.Start();
+            return url;
         }
 
         [Fact]
