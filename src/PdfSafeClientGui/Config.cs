@@ -69,18 +69,15 @@ namespace PdfSafeClientGui
             else
             {
                 View.rbAddPostfix.IsChecked = true;
-                View.tbSignPostfix.Text = Properties.Settings.Default.SignPostfix.CompareTo("") == 0 ? "已签名" : Properties.Settings.Default.SignPostfix;
-                
-                View.tbEncryPostfix.Text = Properties.Settings.Default.EncryPostfix.CompareTo("") == 0 ? "已加密" : Properties.Settings.Default.EncryPostfix;
-
-                View.tbDecryPostfix.Text = Properties.Settings.Default.DecryPostfix.CompareTo("") == 0 ? "已解密" : Properties.Settings.Default.DecryPostfix;
-
-                View.tbTsaPostfix.Text = Properties.Settings.Default.TsaPostfix.CompareTo("") == 0 ? "已附加时间戳" : Properties.Settings.Default.TsaPostfix;
-
-
-
-
             }
+            // 替换原文件时也填入后缀，以免保存时清空
+            View.tbSignPostfix.Text = Properties.Settings.Default.SignPostfix.CompareTo("") == 0 ? "已签名" : Properties.Settings.Default.SignPostfix;
+            
+            View.tbEncryPostfix.Text = Properties.Settings.Default.EncryPostfix.CompareTo("") == 0 ? "已加密" : Properties.Settings.Default.EncryPostfix;
+
+            View.tbDecryPostfix.Text = Properties.Settings.Default.DecryPostfix.CompareTo("") == 0 ? "已解密" : Properties.Settings.Default.DecryPostfix;
+
+            View.tbTsaPostfix.Text = Properties.Settings.Default.TsaPostfix.CompareTo("") == 0 ? "已附加时间戳" : Properties.Settings.Default.TsaPostfix;
 
             View.cbReplacePostfixFile.IsChecked = Properties.Settings.Default.IsReplacePostfixFile;
 
