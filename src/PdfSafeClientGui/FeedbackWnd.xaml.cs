@@ -17,9 +17,9 @@ namespace PdfSafeClientGui
     public partial class FeedBackWnd : Window
     {
         /// <summary>
-        /// This static counter holds forum visits not yet reported. It is reset only after a
-        /// successful send, so after a failed send the count keeps growing and is sent again on the
-        /// next 100 ms poll.
+        /// This static counter holds forum visits not yet reported. The count sent is taken off
+        /// only after a successful send, so after a failed send the count keeps growing and is sent
+        /// again on the next 100 ms poll.
         /// </summary>
         public static int OpenFrumCnt = 0;                // 打开论坛的次数
         /// <summary>
@@ -103,7 +103,7 @@ namespace PdfSafeClientGui
         private void TextBox_LostFocus(object sender, RoutedEventArgs e)
         {
             String str = ((TextBox)sender).Text;
-            str.Trim();  // 去掉头尾空格
+            str = str.Trim();  // 去掉头尾空格
             if (object.Equals(sender, tbDesc))
             {
                 // An empty box, or one holding either placeholder, gets the placeholder matching
@@ -186,7 +186,7 @@ namespace PdfSafeClientGui
                     int len = 200;
                     if ((sContext.Length - Spos) < len)
                     {
-                        len = sContext.Length - Spos - 1;
+                        len = sContext.Length - Spos;
                     }
 
                     string sTmp = sContext.Substring(Spos, len);
@@ -232,14 +232,16 @@ namespace PdfSafeClientGui
                 // 每隔100ms 检查自己需要退出没
                 Thread.Sleep(100);
 
-                // Polls every 100 ms and sends only when at least one visit is pending.
-                if (OpenFrumCnt > 0)                  // 如果有打开论坛的操作
+                // Polls every 100 ms and sends only when at least one visit is pending. Only the
+                // count sent is taken off, so visits made during the send are kept.
+                int cnt = OpenFrumCnt;
+                if (cnt > 0)                  // 如果有打开论坛的操作
                 {
                     string product = FileOptions.FileOpt.GetProductName();
 
-                    if (Communication.UserStatCommunication.SendUserAction(CommonDef.FeedbackUrl, product, "otherLink", OpenFrumCnt))   // 发送成功
+                    if (Communication.UserStatCommunication.SendUserAction(CommonDef.FeedbackUrl, product, "otherLink", cnt))   // 发送成功
                     {
-                        OpenFrumCnt = 0;
+                        Interlocked.Add(ref OpenFrumCnt, -cnt);
                     }
                 }
 
@@ -268,7 +270,7 @@ namespace PdfSafeClientGui
         private void rbError_Checked(object sender, RoutedEventArgs e)   // 如果选中了 错误修复
         {
             String str = tbDesc.Text;
-            str.Trim();  // 去掉头尾空格
+            str = str.Trim();  // 去掉头尾空格
             // The placeholder is swapped only when the box is empty or holds a placeholder, so
             // typed text is never overwritten.
             if ((str.Length <= 0) || // 为空 或者
@@ -283,7 +285,7 @@ namespace PdfSafeClientGui
         private void rbAdvice_Checked(object sender, RoutedEventArgs e)  // 如果选中了 修改建议
         {
             String str = tbDesc.Text;
-            str.Trim();  // 去掉头尾空格
+            str = str.Trim();  // 去掉头尾空格
             if ((str.Length <= 0) || // 为空 或者
                 (0 == str.CompareTo(FeedbackViewMode.ErrorDesc)) ||
                 (0 == str.CompareTo(FeedbackViewMode.AdviceDesc))
@@ -297,7 +299,7 @@ namespace PdfSafeClientGui
         {
             System.Diagnostics.Process.Start("https://bbs.example/forum-58-1.html");  // 论坛地址
             // Only the counter changes here; SendUserActionThread does the reporting.
-            OpenFrumCnt++;
+            Interlocked.Increment(ref OpenFrumCnt);
         }
 
         // 关闭窗口是开的线程
