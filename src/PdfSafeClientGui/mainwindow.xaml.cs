@@ -203,6 +203,7 @@ namespace PdfSafeClientGui
                 {
                     log.Info("已经运行 PdfSafeClientGui.exe");
                     Application.Current.Shutdown();
+                    return;
                 }            
 
                 try
