@@ -1138,7 +1138,7 @@ namespace PdfSafeClientGui
                         else
                         {
                             // 记录行为
-                            MainWindow.dicUserActionInfo["signFile"] += 1;
+                            lock (MainWindow.dicUserActionInfo) MainWindow.dicUserActionInfo["signFile"] += 1;
                         }
                     }
                     else if (obj is EncryTaskParam)

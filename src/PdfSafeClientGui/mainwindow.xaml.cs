@@ -116,13 +116,15 @@ namespace PdfSafeClientGui
 
                 foreach (string link in linkListKey)
                 {
-                    if (dicUserActionInfo[link] > 0 &&
+                    int cnt;
+                    lock (dicUserActionInfo) cnt = dicUserActionInfo[link];
+                    if (cnt > 0 &&
                         Communication.UserStatCommunication.SendUserAction(CommonDef.FeedbackUrl,
-                            clientVersion, link, dicUserActionInfo[link]))
+                            clientVersion, link, cnt))
                     {
-                        // The count is reset only after a successful send, so a failed send is
-                        // retried on the next pass.
-                        dicUserActionInfo[link] = 0;
+                        // The count sent is taken off only after a successful send, so a failed
+                        // send is retried on the next pass and clicks made meanwhile are kept.
+                        lock (dicUserActionInfo) dicUserActionInfo[link] -= cnt;
                     }
 
                     // 假如有老板点击太频繁，每次间隔至少1s发送一次统计
@@ -268,25 +270,25 @@ namespace PdfSafeClientGui
         private void Buy_Click(object sender, MouseButtonEventArgs e)
         {
             System.Diagnostics.Process.Start("https://buy.vendor.example/");
-            ++dicUserActionInfo["buyLink"];
+            lock (dicUserActionInfo) ++dicUserActionInfo["buyLink"];
         }
 
         private void Register_Click(object sender, MouseButtonEventArgs e)
         {
             System.Diagnostics.Process.Start("https://login.vendor.example/reg.html");
-            ++dicUserActionInfo["otherLink"];
+            lock (dicUserActionInfo) ++dicUserActionInfo["otherLink"];
         }
 
         private void TechSup_Click(object sender, MouseButtonEventArgs e)
         {
             System.Diagnostics.Process.Start("http://www.vendor.example/contact/");
-            ++dicUserActionInfo["otherLink"];
+            lock (dicUserActionInfo) ++dicUserActionInfo["otherLink"];
         }
 
         private void Help_Click(object sender, MouseButtonEventArgs e)
         {
             System.Diagnostics.Process.Start("http://www.vendor.example/contact/");
-            ++dicUserActionInfo["otherLink"];
+            lock (dicUserActionInfo) ++dicUserActionInfo["otherLink"];
         }
 
         private void About_Click(object sender, MouseButtonEventArgs e)
@@ -402,7 +404,7 @@ namespace PdfSafeClientGui
         private void Logo_Click(object sender, MouseButtonEventArgs e)
         {
             System.Diagnostics.Process.Start("http://www.vendor.example/");
-            ++dicUserActionInfo["otherLink"];
+            lock (dicUserActionInfo) ++dicUserActionInfo["otherLink"];
         }
     }
 }
