@@ -98,17 +98,11 @@ namespace PdfSafeClientGui
                 X509SelectionFlag.SingleSelection,
                 hWnd);
             // Cancelling the dialog returns an empty collection and leaves the current selection
-            // untouched.
+            // untouched. The choice goes to the decryption tab only; the signing tab keeps its own.
             if (contentSelect.Count > 0)
             {
-                IsSelCertFromStore = true;
-                IsSelCertFromPfx = false;
                 selectedCert = contentSelect[0];
-                View.tbPfxPath.Text = "证书库证书：" + selectedCert.GetNameInfo(X509NameType.SimpleName, false);
-                certCtx = selectedCert;
-                // A store certificate is used without a PFX password, so the password row is
-                // collapsed.
-                OnHiddenPfxPswd(obj);
+                View.tbDecryPfxPath.Text = "证书库证书：" + selectedCert.GetNameInfo(X509NameType.SimpleName, false);
             }
             store.Close();
         }
