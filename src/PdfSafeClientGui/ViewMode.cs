@@ -151,6 +151,7 @@ namespace PdfSafeClientGui
             }
             catch (System.Exception ex)
             {
+                MessageBox.Show("无法读取文件夹：" + ex.Message);
             }
         }
         public void OnRemoveDecry(object obj)
@@ -265,21 +266,28 @@ namespace PdfSafeClientGui
         }
         public void OnEncryAddFolder(object obj)
         {
-            FolderBrowserDialog dlg = new FolderBrowserDialog();
-            dlg.Description = "请选择文件路径";
-            if (dlg.ShowDialog() == DialogResult.OK)
+            try
             {
-                string sourcePath = dlg.SelectedPath;
-                if (Directory.GetParent(sourcePath) == null)
-                    return;
-                string[] fileNames = Directory.GetFiles(sourcePath, "*.pdf", SearchOption.AllDirectories);
-                foreach (string filepath in fileNames)
+                FolderBrowserDialog dlg = new FolderBrowserDialog();
+                dlg.Description = "请选择文件路径";
+                if (dlg.ShowDialog() == DialogResult.OK)
                 {
-                    Task task = new Task();
-                    task.FilePath = filepath;
-                    task.State = State.STR_WAITING;
-                    encryTaskList.Add(task);
+                    string sourcePath = dlg.SelectedPath;
+                    if (Directory.GetParent(sourcePath) == null)
+                        return;
+                    string[] fileNames = Directory.GetFiles(sourcePath, "*.pdf", SearchOption.AllDirectories);
+                    foreach (string filepath in fileNames)
+                    {
+                        Task task = new Task();
+                        task.FilePath = filepath;
+                        task.State = State.STR_WAITING;
+                        encryTaskList.Add(task);
+                    }
                 }
+            }
+            catch (System.Exception ex)
+            {
+                MessageBox.Show("无法读取文件夹：" + ex.Message);
             }
         }
         public void OnEncryRemove(object obj)
@@ -406,21 +414,28 @@ namespace PdfSafeClientGui
         }
         public void OnAddFolderOl(object obj)
         {
-            FolderBrowserDialog dlg = new FolderBrowserDialog();
-            dlg.Description = "请选择文件路径";
-            if (dlg.ShowDialog() == DialogResult.OK)
+            try
             {
-                string sourcePath = dlg.SelectedPath;
-                if (Directory.GetParent(sourcePath) == null)
-                    return;
-                string[] fileNames = Directory.GetFiles(sourcePath, "*.pdf", SearchOption.AllDirectories);
-                foreach (string filepath in fileNames)
+                FolderBrowserDialog dlg = new FolderBrowserDialog();
+                dlg.Description = "请选择文件路径";
+                if (dlg.ShowDialog() == DialogResult.OK)
                 {
-                    Task task = new Task();
-                    task.FilePath = filepath;
-                    task.State = State.STR_WAITING;
-                    signOlTaskList.Add(task);
+                    string sourcePath = dlg.SelectedPath;
+                    if (Directory.GetParent(sourcePath) == null)
+                        return;
+                    string[] fileNames = Directory.GetFiles(sourcePath, "*.pdf", SearchOption.AllDirectories);
+                    foreach (string filepath in fileNames)
+                    {
+                        Task task = new Task();
+                        task.FilePath = filepath;
+                        task.State = State.STR_WAITING;
+                        signOlTaskList.Add(task);
+                    }
                 }
+            }
+            catch (System.Exception ex)
+            {
+                MessageBox.Show("无法读取文件夹：" + ex.Message);
             }
         }
         private void ExecuteOlThread(object obj)
@@ -682,6 +697,7 @@ namespace PdfSafeClientGui
             }
             catch (System.Exception ex)
             {
+                MessageBox.Show("无法读取文件夹：" + ex.Message);
             }
         }
         public void OnExecute(object obj)
@@ -894,6 +910,7 @@ namespace PdfSafeClientGui
             }
             catch (System.Exception ex)
             {
+                MessageBox.Show("无法读取文件夹：" + ex.Message);
             }
         }
         public void OnExeTsa(object obj)
