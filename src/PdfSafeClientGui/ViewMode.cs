@@ -480,13 +480,29 @@ namespace PdfSafeClientGui
             param.username = View.tbUserName.Text;
             param.picPath = View.tbPicPath.Text;
             param.logoPath = "";
-            // Non-numeric text makes int.Parse throw here, after the buttons are already disabled
-            // and before the thread starts.
-            param.pageNum = int.Parse(View.tbOlPageNum.Text);
-            param.x0 = int.Parse(View.tbOlX0.Text);
-            param.y0 = int.Parse(View.tbOlY0.Text);
-            param.x1 = int.Parse(View.tbOlX1.Text);
-            param.y1 = int.Parse(View.tbOlY1.Text);
+            // Empty or non-numeric text makes int.Parse throw here, after the buttons are already
+            // disabled; the catch shows the input message and enables them again.
+            try
+            {
+                param.pageNum = int.Parse(View.tbOlPageNum.Text);
+                param.x0 = int.Parse(View.tbOlX0.Text);
+                param.y0 = int.Parse(View.tbOlY0.Text);
+                param.x1 = int.Parse(View.tbOlX1.Text);
+                param.y1 = int.Parse(View.tbOlY1.Text);
+            }
+            catch (System.Exception)
+            {
+                if (signOlTaskList.Count > 0)
+                {
+                    signOlTaskList[0].State = "请检查输入信息！";
+                }
+                View.btOlAdd.IsEnabled = true;
+                View.btOlAddFolder.IsEnabled = true;
+                View.btOlDel.IsEnabled = true;
+                View.dgOlSignTask.IsEnabled = true;
+                View.btOlExe.IsEnabled = true;
+                return;
+            }
             Thread task_thread = new Thread(new ParameterizedThreadStart(ExecuteOlThread));
             task_thread.Start(param);
         }
