@@ -1131,18 +1131,17 @@ namespace PdfSafeClientGui
                 string dstFile;
                 if (taskParam.isReplaceSrcFile)
                 {
-                    // GetTempPath already ends with a backslash, so the file name is appended
-                    // directly. The source name is kept, so two sources with the same name in
-                    // different folders share one temp path.
-                    tmpFile = System.IO.Path.GetTempPath() + System.IO.Path.GetFileName(srcFile);
+                    // Each file gets a new temp name, which never names a source or a destination,
+                    // even when the source lies in the temp folder.
+                    tmpFile = System.IO.Path.GetTempPath() + Guid.NewGuid().ToString("N") + ".pdf";
                     dstFile = srcFile;
                 }
                 else{
                     // Postfix naming inserts the postfix before the extension. For example,
-                    // C:\a\doc.pdf with postfix "signed" gives doc.signed.pdf, written to the temp
-                    // folder first and then beside the source as C:\a\doc.signed.pdf.
+                    // C:\a\doc.pdf with postfix "signed" gives doc.signed.pdf, written to a new temp
+                    // name first and then beside the source as C:\a\doc.signed.pdf.
                     string dstFileName = System.IO.Path.GetFileNameWithoutExtension(srcFile) + "." + taskParam.postfix + System.IO.Path.GetExtension(srcFile);
-                    tmpFile = System.IO.Path.GetTempPath() + dstFileName;
+                    tmpFile = System.IO.Path.GetTempPath() + Guid.NewGuid().ToString("N") + ".pdf";
                     dstFile = System.IO.Path.GetDirectoryName(srcFile) + "\\" + dstFileName;
                 }
                 try
@@ -1208,26 +1207,13 @@ namespace PdfSafeClientGui
                     }
                     // Output is written to tmpFile first and only copied over dstFile when the
                     // operation reports success, so a failed file never touches the destination.
-                    // Before the copy, the source is deleted when replacing it and any existing
-                    // postfix file is deleted when allowed. File.Copy is called without overwrite
-                    // and throws if dstFile still exists.
+                    // The copy overwrites the source when replacing it, and an existing postfix
+                    // file when allowed, so the old file stays until the copy succeeds. Otherwise
+                    // File.Copy throws if dstFile exists, and the catch below records the
+                    // exception as the row's state.
                     if (resExecute)
                     {
-                        if (taskParam.isReplaceSrcFile)
-                        {
-                            // When replacing the source, dstFile equals srcFile, so the source
-                            // must be gone before File.Copy. From this delete until the copy
-                            // completes, the result exists only in tmpFile.
-                            File.Delete(srcFile);
-                        }
-                        if (taskParam.isReplacePostfixFile)
-                        {
-                            // Without this delete, a postfix file left by an earlier run makes
-                            // File.Copy throw, and the catch below records the exception as the
-                            // row's state.
-                            File.Delete(dstFile);
-                        }
-                        File.Copy(tmpFile, dstFile);
+                        File.Copy(tmpFile, dstFile, taskParam.isReplaceSrcFile || taskParam.isReplacePostfixFile);
                         File.Delete(tmpFile);
                         taskList[i].State = State.STR_SUCCEED;
                     }
