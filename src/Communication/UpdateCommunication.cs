@@ -26,9 +26,9 @@ namespace Communication
 				foreach (XmlNode node in nl)
 				{
 					string file = (node as XmlElement).GetAttribute(Xml_Cfg_FileName).ToString();
-                // 只取所要文件的版本
-                if (file != rawFilename)
-                    continue;
+                    // 只取所要文件的版本
+                    if (file != rawFilename)
+                        continue;
                     XmlNodeList nl2 = (node as XmlElement).ChildNodes;
                     foreach (XmlNode n2 in nl2)
                     {

@@ -72,7 +72,7 @@ namespace PdfSafeClientGui
             }
             // 替换原文件时也填入后缀，以免保存时清空
             View.tbSignPostfix.Text = Properties.Settings.Default.SignPostfix.CompareTo("") == 0 ? "已签名" : Properties.Settings.Default.SignPostfix;
-            
+
             View.tbEncryPostfix.Text = Properties.Settings.Default.EncryPostfix.CompareTo("") == 0 ? "已加密" : Properties.Settings.Default.EncryPostfix;
 
             View.tbDecryPostfix.Text = Properties.Settings.Default.DecryPostfix.CompareTo("") == 0 ? "已解密" : Properties.Settings.Default.DecryPostfix;
