@@ -107,7 +107,7 @@ namespace PdfSafeClientGui
             {
                 IsUserActThreadRun = true;
                 
-                string clientVersion = FileOptions.FileOpt.GetProductName();
+                string product = FileOptions.FileOpt.GetProductName();
 
                 List<string> linkListKey = new List<string>();
                 // Copy the keys first, because writing a value back through the indexer while
@@ -120,7 +120,7 @@ namespace PdfSafeClientGui
                     lock (dicUserActionInfo) cnt = dicUserActionInfo[link];
                     if (cnt > 0 &&
                         Communication.UserStatCommunication.SendUserAction(CommonDef.FeedbackUrl,
-                            clientVersion, link, cnt))
+                            product, link, cnt))
                     {
                         // The count sent is taken off only after a successful send, so a failed
                         // send is retried on the next pass and clicks made meanwhile are kept.
@@ -152,14 +152,14 @@ namespace PdfSafeClientGui
             try
             {
                 string newVer = "";
-                string newName = "";
+                string newDesp = "";
 
                 string curVer = FileOptions.FileOpt.GetVersion(FileOptions.FileOpt.GetProcessPath());
 
-                if (!Communication.UpdateCommunication.GetVerInfo(CommonDef.UpdateConfigFileUrl, CommonDef.RawInstallFilename, ref newVer, ref newName, CommonDef.Xml_Cfg_File_Ver_Desp))
+                if (!Communication.UpdateCommunication.GetVerInfo(CommonDef.UpdateConfigFileUrl, CommonDef.RawInstallFilename, ref newVer, ref newDesp, CommonDef.Xml_Cfg_File_Ver_Desp))
                 {
                     // Fall back to the second URL if the first lookup fails.
-                    Communication.UpdateCommunication.GetVerInfo(CommonDef.UpdateConfigFileHttpUrl, CommonDef.RawInstallFilename, ref newVer, ref newName, CommonDef.Xml_Cfg_File_Ver_Desp);
+                    Communication.UpdateCommunication.GetVerInfo(CommonDef.UpdateConfigFileHttpUrl, CommonDef.RawInstallFilename, ref newVer, ref newDesp, CommonDef.Xml_Cfg_File_Ver_Desp);
                 }
 
                 // If neither lookup fills newVer, the Version constructor throws, and the catch
@@ -245,9 +245,9 @@ namespace PdfSafeClientGui
                 dicUserActionInfo.Add("signFile", 0);
     
                 // Background threads do not keep the process alive once the window has closed.
-                Thread ThreadXtUserAction = new Thread(SendUserActionThread);
-                ThreadXtUserAction.IsBackground = true;
-                ThreadXtUserAction.Start();
+                Thread ThreadUserAction = new Thread(SendUserActionThread);
+                ThreadUserAction.IsBackground = true;
+                ThreadUserAction.Start();
            
                 Thread ThreadStatistics = new Thread(SendUserStatisticsThread);
                 ThreadStatistics.IsBackground = true;
