@@ -115,16 +115,16 @@ namespace PdfSafeClientGui
             }
 
             // 问题类型
-            string Vote = "";
+            string msgType = "";
 
             // If neither radio button is checked, msgType is sent as an empty string.
             if (true == FeedbackView.rbError.IsChecked)   // 问题项
             {
-                Vote = "bug";
+                msgType = "bug";
             }
             else if (true == FeedbackView.rbAdvice.IsChecked) 
             {
-                Vote = "advice";
+                msgType = "advice";
             }
 
             FeedbackView.lbTips.Content = TipSubmiting;
@@ -141,8 +141,8 @@ namespace PdfSafeClientGui
             }
 
             // 客户端信息
-            string pdfPath = FileOptions.FileOpt.GetProcessPath();
-            string pdfVer =  FileOptions.FileOpt.GetVersion(pdfPath);
+            string processPath = FileOptions.FileOpt.GetProcessPath();
+            string version = FileOptions.FileOpt.GetVersion(processPath);
             string product = FileOptions.FileOpt.GetProductName();
 
             // 把用户反馈信息转换成json 字符串
@@ -157,13 +157,13 @@ namespace PdfSafeClientGui
             jsonWriter.WriteValue(product); // 产品名称
 
             jsonWriter.WritePropertyName("version");  // 产品版本
-            jsonWriter.WriteValue(pdfVer);
+            jsonWriter.WriteValue(version);
 
             jsonWriter.WritePropertyName("loginfo");
             jsonWriter.WriteValue(LogErrInfo);
 
             jsonWriter.WritePropertyName("msgType");
-            jsonWriter.WriteValue(Vote);
+            jsonWriter.WriteValue(msgType);
 
             jsonWriter.WritePropertyName("contact");
             jsonWriter.WriteValue(contact);

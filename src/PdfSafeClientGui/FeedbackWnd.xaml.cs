@@ -21,7 +21,7 @@ namespace PdfSafeClientGui
         /// only after a successful send, so after a failed send the count keeps growing and is sent
         /// again on the next 100 ms poll.
         /// </summary>
-        public static int OpenFrumCnt = 0;                // 打开论坛的次数
+        public static int OpenForumCnt = 0;               // 打开论坛的次数
         /// <summary>
         /// While false, the box shows its gray placeholder, and TextBox_GotFocus clears it. Typed
         /// text is never cleared on focus.
@@ -78,7 +78,7 @@ namespace PdfSafeClientGui
         {
             get
             {
-                return (DataContext) as FeedbackViewMode;
+                return DataContext as FeedbackViewMode;
             }
             set
             {
@@ -167,7 +167,6 @@ namespace PdfSafeClientGui
             Regex r = new Regex(@".*ERROR.*");
             List<string> list = new List<string>();
             int iCount = 0;
-            iCount = 0;
             // Scans backward from the end of the file and collects at most five ERROR lines,
             // newest first.
             while (iCount < 5) // 五条ERROR信息
@@ -234,14 +233,14 @@ namespace PdfSafeClientGui
 
                 // Polls every 100 ms and sends only when at least one visit is pending. Only the
                 // count sent is taken off, so visits made during the send are kept.
-                int cnt = OpenFrumCnt;
+                int cnt = OpenForumCnt;
                 if (cnt > 0)                  // 如果有打开论坛的操作
                 {
                     string product = FileOptions.FileOpt.GetProductName();
 
                     if (Communication.UserStatCommunication.SendUserAction(CommonDef.FeedbackUrl, product, "otherLink", cnt))   // 发送成功
                     {
-                        Interlocked.Add(ref OpenFrumCnt, -cnt);
+                        Interlocked.Add(ref OpenForumCnt, -cnt);
                     }
                 }
 
@@ -299,7 +298,7 @@ namespace PdfSafeClientGui
         {
             System.Diagnostics.Process.Start("https://bbs.example/forum-58-1.html");  // 论坛地址
             // Only the counter changes here; SendUserActionThread does the reporting.
-            Interlocked.Increment(ref OpenFrumCnt);
+            Interlocked.Increment(ref OpenForumCnt);
         }
 
         // 关闭窗口是开的线程
