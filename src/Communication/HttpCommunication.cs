@@ -16,7 +16,6 @@ namespace Communication
                 req.Proxy = null;
 
                 req.AllowAutoRedirect = true;
-                HttpWebResponse rep = null;
 
                 req.Method = "POST";
                 byte[] bs = System.Text.Encoding.UTF8.GetBytes(send);
@@ -29,9 +28,8 @@ namespace Communication
 
                 GC.Collect();
 
-                rep = req.GetResponse() as HttpWebResponse;
                 // 读取响应流，出错时也关闭
-                using (rep)
+                using (HttpWebResponse rep = req.GetResponse() as HttpWebResponse)
                 using (StreamReader sr = new StreamReader(rep.GetResponseStream()))
                 {
                     recvText = sr.ReadToEnd();

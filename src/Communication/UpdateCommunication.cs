@@ -25,14 +25,14 @@ namespace Communication
                 bool find = false;
 				foreach (XmlNode node in nl)
 				{
-					string file = (node as XmlElement).GetAttribute(Xml_Cfg_FileName).ToString();
+					string file = (node as XmlElement).GetAttribute(Xml_Cfg_FileName);
                     // 只取所要文件的版本
                     if (file != rawFilename)
                         continue;
                     XmlNodeList nl2 = (node as XmlElement).ChildNodes;
                     foreach (XmlNode n2 in nl2)
                     {
-                        newVer = (n2 as XmlElement).GetAttribute(Xml_Cfg_File_VerNum).ToString();
+                        newVer = (n2 as XmlElement).GetAttribute(Xml_Cfg_File_VerNum);
                         XmlNodeList nsub = n2.ChildNodes;
                         foreach (XmlNode node3 in nsub)
                         {

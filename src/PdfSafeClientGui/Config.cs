@@ -146,21 +146,17 @@ namespace PdfSafeClientGui
 
         public String GetSignPfx()
         {
-
-            String pfxPath = Properties.Settings.Default.SignPfxPath;
-            return pfxPath;
+            return Properties.Settings.Default.SignPfxPath;
         }
 
         public String GetSignPswd()
         {
-            String pswd = "";
-            return pswd;
+            return "";
         }
 
         public String GetSignPic()
         {
-            String picPath = Properties.Settings.Default.SignPicPath;
-            return picPath;
+            return Properties.Settings.Default.SignPicPath;
         }
 
         public void GetSignPos(ref String pageNum, ref String x0, ref String y0, ref String x1, ref String y1)
@@ -174,8 +170,7 @@ namespace PdfSafeClientGui
 
         public String GetServerAddr()
         {
-            String addr = "https://www.pdftool.example";
-            return addr;
+            return "https://www.pdftool.example";
         }
 
         public void GetUserAndPswd(ref String username, ref String pswd)
@@ -186,22 +181,17 @@ namespace PdfSafeClientGui
 
         public String GetEncryCer()
         {
-            String ret = "";
-            ret = Properties.Settings.Default.EncryCerPath;
-            return ret;
+            return Properties.Settings.Default.EncryCerPath;
         }
 
         public String GetDecryPfx()
         {
-            String ret = "";
-            ret = Properties.Settings.Default.DecryPfxPath;
-            return ret;
+            return Properties.Settings.Default.DecryPfxPath;
         }
 
         public String GetDecryPswd()
         {
-            String ret = "";
-            return ret;
+            return "";
         }
     }
 }
