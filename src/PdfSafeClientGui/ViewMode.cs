@@ -260,7 +260,7 @@ namespace PdfSafeClientGui
                     }
                 }
             }
-            catch (System.Exception ex)
+            catch (System.Exception)
             {
             }
         }
@@ -408,7 +408,7 @@ namespace PdfSafeClientGui
                     }
                 }
             }
-            catch (System.Exception ex)
+            catch (System.Exception)
             {
             }
         }
@@ -580,7 +580,7 @@ namespace PdfSafeClientGui
                     OnDisplayPfxPswd(obj);
                 }
             }
-            catch (System.Exception ex)
+            catch (System.Exception)
             {
             }
         }
@@ -748,7 +748,7 @@ namespace PdfSafeClientGui
                 {
                     certCtx = new X509Certificate2(View.tbPfxPath.Text, View.pbPfxPswd.Password);
                 }
-                catch (System.Exception ex)
+                catch (System.Exception)
                 {
                     signTaskList[0].State = "密码错误！";
                     return;
@@ -833,7 +833,6 @@ namespace PdfSafeClientGui
                     signTaskList[0].State = "高度 必须大于等于50！";
                     throw new LogicException();
                 }
-                param.taskList = signTaskList;
 
                 Thread task_thread = new Thread(new ParameterizedThreadStart(ExecuteThread));
                 task_thread.Start(param);
@@ -951,7 +950,6 @@ namespace PdfSafeClientGui
                 param.isReplaceSrcFile = View.rbReplaceFile.IsChecked.Value;
                 param.postfix = View.tbTsaPostfix.Text;
                 param.isReplacePostfixFile = View.cbReplacePostfixFile.IsChecked.Value;
-                param.taskList = tsaTaskList;
                 
                 Thread task_thread = new Thread(new ParameterizedThreadStart(ExecuteThread));
                 task_thread.Start(param);
@@ -1188,14 +1186,13 @@ namespace PdfSafeClientGui
                         DecryTaskParam param = (DecryTaskParam)obj;
                         if (!MainWindow.pdfSignCom.DecryptPdf(srcFile, tmpFile, param.pfxPath, param.pfxPswd))
                         {
-                            MainWindow.log.ErrorFormat("解密失败：srcfile: {0}, dstfile: {1}, pfxfile: {2}, state msg: {3}", decryTaskList[i].FilePath, dstFile, param.pfxPath, MainWindow.pdfSignCom.GetStateMsg());
+                            MainWindow.log.ErrorFormat("解密失败：srcfile: {0}, dstfile: {1}, pfxfile: {2}, state msg: {3}", srcFile, dstFile, param.pfxPath, MainWindow.pdfSignCom.GetStateMsg());
                             resExecute = false;
                         }
                         
                     }
                     else if (obj is TsaTaskParam)
                     {
-                        TsaTaskParam param = (TsaTaskParam)obj;
                         if (!MainWindow.pdfSignCom.PdfAppendTsa(srcFile, tmpFile))
                         {
                             MainWindow.log.ErrorFormat("附加时间戳失败：srcfile: {0}, dstfile: {1}, state msg: {2}", srcFile, dstFile, MainWindow.pdfSignCom.GetStateMsg());
