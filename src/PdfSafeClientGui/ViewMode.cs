@@ -1125,13 +1125,12 @@ namespace PdfSafeClientGui
                 taskList[i].State = State.STR_PROCESSING;
                 string srcFile = taskList[i].FilePath;
                 
-                string tmpFile;
+                // Each file gets a new temp name, which never names a source or a destination,
+                // even when the source lies in the temp folder.
+                string tmpFile = System.IO.Path.GetTempPath() + Guid.NewGuid().ToString("N") + ".pdf";
                 string dstFile;
                 if (taskParam.isReplaceSrcFile)
                 {
-                    // Each file gets a new temp name, which never names a source or a destination,
-                    // even when the source lies in the temp folder.
-                    tmpFile = System.IO.Path.GetTempPath() + Guid.NewGuid().ToString("N") + ".pdf";
                     dstFile = srcFile;
                 }
                 else{
@@ -1139,7 +1138,6 @@ namespace PdfSafeClientGui
                     // C:\a\doc.pdf with postfix "signed" gives doc.signed.pdf, written to a new temp
                     // name first and then beside the source as C:\a\doc.signed.pdf.
                     string dstFileName = System.IO.Path.GetFileNameWithoutExtension(srcFile) + "." + taskParam.postfix + System.IO.Path.GetExtension(srcFile);
-                    tmpFile = System.IO.Path.GetTempPath() + Guid.NewGuid().ToString("N") + ".pdf";
                     dstFile = System.IO.Path.GetDirectoryName(srcFile) + "\\" + dstFileName;
                 }
                 try
